@@ -8,7 +8,7 @@ namespace dornenex
     class Program
     {
         static WebClient client = new WebClient() { Encoding = System.Text.Encoding.UTF8};
-        static string host = "https://www.templates.example/ACCESS_KEY_PLACEHOLDER/";
+        static string host = Environment.GetEnvironmentVariable("TEMPLATES_HOST") ?? "https://www.templates.example/ACCESS_KEY_PLACEHOLDER/";
         static string pck = "", vs = "";
         static void Main()
         {
