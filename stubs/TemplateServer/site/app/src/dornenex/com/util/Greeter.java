@@ -1,0 +1,7 @@
+package dornenex.com.util;
+
+public class Greeter {
+    public static String greet(String name) {
+        return "Hello, " + name + "!";
+    }
+}

@@ -1,0 +1,1 @@
+News: version 1.0 brings the app template.
