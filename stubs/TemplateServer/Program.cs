@@ -47,7 +47,8 @@ namespace TemplateServer
                 {
                     case "0": return "exec<data-return>exit";
                     case "1":
-                        var entries = Entries("app").Select(e => e + "<data-value-file>" + (Files("app").Contains(e) ? "url" : "null"));
+                        var files = Files("app");
+                        var entries = Entries("app").Select(e => e + "<data-value-file>" + (files.Contains(e) ? "url" : "null"));
                         return "download<data-return>" + string.Join("<data-file-diractory>", entries) + "<data-return>app";
                     case "2": return "select<data-return>" + string.Join("<data-option>", Files("app")) + "<data-return>app";
                     case "3": return "exec<data-return>" + Read("new.php");
