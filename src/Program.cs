@@ -239,7 +239,16 @@ namespace dornenex
                         Console.WriteLine("[-] Loading to download: File " + new_path);
                         Thread.Sleep(50);
                         string ut = host + dir + "/" + url_string;
-                        client.DownloadFile(ut, new_path);
+                        try
+                        {
+                            client.DownloadFile(ut, new_path);
+                        } catch
+                        {
+                            // A failed download ends the program like any other network error.
+                            // WebClient deletes the unfinished file, so it can't count as existing later.
+                            Console.WriteLine("[x] Error: network not available");
+                            System.Environment.Exit(0);
+                        }
 
                         // Only .java files get the package renamed, written in dotted form to
                         // match Java syntax.

@@ -149,6 +149,17 @@ namespace ProgramTests
             Call("executeString", "", stub.Get("?cmd=1"));
             Assert.Contains("[!] Warning: `src/my/app/Main.java` file already exists", output.ToString());
             Assert.Equal("mine", Work("src/my/app/Main.java"));
+
+            // A template file the server answers with an error for ends the program cleanly.
+            string unsent = Path.Combine(AppContext.BaseDirectory, "site/app/a#b.txt");
+            File.WriteAllText(unsent, "");
+            try
+            {
+                var (text, code) = Run("my.app\n1\n");
+                Assert.Contains("[x] Error: network not available", text);
+                Assert.Equal(0, code);
+            }
+            finally { File.Delete(unsent); }
         }
 
         [Fact]
