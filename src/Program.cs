@@ -44,8 +44,8 @@ namespace dornenex
             }
             // The config is one line, "package=version". Only the text before the first '=' and
             // the text between the first and second '=' are used.
-            string[] line_one = File.ReadAllText(".config").Split('=');
-            pck = line_one[0]; vs = line_one[1];
+            string[] config = File.ReadAllText(".config").Split('=');
+            pck = config[0]; vs = config[1];
 
             string vs_new = readStringFromURL(host + "version.php");
             // Versions are compared as text, character by character, not as numbers. The config is
@@ -57,29 +57,29 @@ namespace dornenex
             }
 
             while (true) {
-                int r = Print_menu();
+                int max_choice = Print_menu();
 
                 Console.ForegroundColor = ConsoleColor.DarkYellow;
                 Console.Write("      What do you choose: ");
                 Console.ResetColor();
-                int u = -1;
+                int choice = -1;
                 // Input that is not a number becomes -1, which is always rejected.
-                if (!int.TryParse(Console.ReadLine(), out u)) u = -1;
+                if (!int.TryParse(Console.ReadLine(), out choice)) choice = -1;
 
-                if (u > r || u < 0)
+                if (choice > max_choice || choice < 0)
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.WriteLine("[x] Error: Your selection is not valid! ");
 
                     Console.ForegroundColor = ConsoleColor.DarkYellow;
-                    Console.WriteLine("    ⇒ Tips: Choose between 0 and " + r);
+                    Console.WriteLine("    ⇒ Tips: Choose between 0 and " + max_choice);
                     Console.ResetColor();
                     Console.Write("Press any to continue! ");
                     Console.ReadKey();
                 }
                 else
                 {
-                    if (executeString(readStringFromURL(host + "?cmd=" + u)))
+                    if (executeString(readStringFromURL(host + "?cmd=" + choice)))
                     {
                         Console.Write("Press any to continue! ");
                         Console.ReadKey();
@@ -101,30 +101,30 @@ namespace dornenex
             {
                 // A server reply has the form key<data-return>payload<data-return>dir. Field [2]
                 // is read by "download" and "select" replies, so both of those need it.
-                string[] key_dataString = str.Split(new string[]{"<data-return>"}, StringSplitOptions.None);
+                string[] fields = str.Split(new string[]{"<data-return>"}, StringSplitOptions.None);
 
-                if (key_dataString[0].Equals("download"))
+                if (fields[0].Equals("download"))
                 {
-                    string[] file_download = key_dataString[1].Split(new string[] { "<data-file-diractory>" }, StringSplitOptions.None);
+                    string[] file_download = fields[1].Split(new string[] { "<data-file-diractory>" }, StringSplitOptions.None);
                     foreach (string value in file_download)
                     {
                         string[] links_values = value.Split(new string[] { "<data-value-file>" }, StringSplitOptions.None);
-                        download(links_values[0], links_values[1], key_dataString[2]);
+                        download(links_values[0], links_values[1], fields[2]);
                     }
                 }
 
-                if (key_dataString[0].Equals("select"))
+                if (fields[0].Equals("select"))
                 {
-                    string[] temp_1 = key_dataString[1].Split(new string[] { "<data-option>" }, StringSplitOptions.None);
-                    for (int id = 0; id < temp_1.Length; id++)
+                    string[] options = fields[1].Split(new string[] { "<data-option>" }, StringSplitOptions.None);
+                    for (int id = 0; id < options.Length; id++)
                     {
                         // Each option is shown with the user's package in place of the template
                         // package, and ticked when that file already exists locally.
-                        string name_file = temp_1[id].Replace("dornenex/com", pck);
-                        Boolean x_exist = File.Exists(name_file);
-                        if (x_exist) Console.ForegroundColor = ConsoleColor.Green;
+                        string name_file = options[id].Replace("dornenex/com", pck);
+                        Boolean exists = File.Exists(name_file);
+                        if (exists) Console.ForegroundColor = ConsoleColor.Green;
                         else Console.ResetColor();
-                        Console.WriteLine("[" + (x_exist ? "√" : " ") + "]    " + (id + 1) + ". " + name_file);
+                        Console.WriteLine("[" + (exists ? "√" : " ") + "]    " + (id + 1) + ". " + name_file);
                         Thread.Sleep(10);
                     }
                     Console.ResetColor();
@@ -138,13 +138,13 @@ namespace dornenex
                         // Input that is not a number leaves 0, which means "exit to menu".
                         int.TryParse(Console.ReadLine(), out id_choose);
 
-                        if (id_choose > temp_1.Length || id_choose < 0)
+                        if (id_choose > options.Length || id_choose < 0)
                         {
                             Console.ForegroundColor = ConsoleColor.Red;
                             Console.WriteLine("[x] Error: Your selection is not valid! ");
 
                             Console.ForegroundColor = ConsoleColor.DarkYellow;
-                            Console.WriteLine("    ⇒ Tips: Choose between 0 and " + temp_1.Length);
+                            Console.WriteLine("    ⇒ Tips: Choose between 0 and " + options.Length);
                             Console.ResetColor();
                         }
                         else
@@ -158,33 +158,33 @@ namespace dornenex
                             // The server's reply to a selection is itself run as a command, so a
                             // selection can trigger a download. It returns true so the main loop
                             // pauses before clearing the screen.
-                            executeString(readStringFromURL(host + "?url=" + key_dataString[2] + "&select=" + temp_1[id_choose - 1]));
+                            executeString(readStringFromURL(host + "?url=" + fields[2] + "&select=" + options[id_choose - 1]));
                             return true;
                         }
                     }
                 }
 
-                if (key_dataString[0].Equals("exec"))
+                if (fields[0].Equals("exec"))
                 {
-                    if (key_dataString[1].Equals("exit")) {
+                    if (fields[1].Equals("exit")) {
                         Console.WriteLine(" ---- Good bye ---- ");
                         Thread.Sleep(1200);
                         System.Environment.Exit(0);
                     } else
                     {
                         Console.ForegroundColor = ConsoleColor.DarkBlue;
-                        int length = key_dataString[1].Length;
-                        string t = "";
+                        int length = fields[1].Length;
+                        string border = "";
                         // The top border gets one extra dash per character beyond 10 so its width
                         // follows the message. A 15-character message adds 5 dashes.
-                        for (int i = 10; i < length; i++) t += "─";
-                        Console.WriteLine("┌─[Messages]" + t + "─┐");
+                        for (int i = 10; i < length; i++) border += "─";
+                        Console.WriteLine("┌─[Messages]" + border + "─┐");
                         Console.Write("│ ");
                         Console.ForegroundColor = ConsoleColor.Blue;
-                        Console.Write(key_dataString[1]);
+                        Console.Write(fields[1]);
                         Console.ForegroundColor = ConsoleColor.DarkBlue;
                         Console.WriteLine(" │");
-                        Console.WriteLine("└───────────" + t + "─┘");
+                        Console.WriteLine("└───────────" + border + "─┘");
                         Console.ResetColor();
                     }
                 }
@@ -216,10 +216,10 @@ namespace dornenex
             {
                 // Clearing the last segment leaves the parent folder with a trailing slash,
                 // "a/b/C.java" becomes "a/b/". A bare file name leaves "", which is skipped.
-                string[] temp = new_path.Split('/');
-                temp[temp.Length - 1] = "";
+                string[] segments = new_path.Split('/');
+                segments[segments.Length - 1] = "";
 
-                string mk_folder = string.Join("/", temp);
+                string mk_folder = string.Join("/", segments);
                 if (!Directory.Exists(mk_folder) && mk_folder != "")
                 {
                     Directory.CreateDirectory(mk_folder);
@@ -288,10 +288,10 @@ namespace dornenex
 
         static int Print_menu()
         {
-            string[] str = readStringFromURL(host).Split('\n');
-            for (int i = 0; i < str.Length; i++)
+            string[] lines = readStringFromURL(host).Split('\n');
+            for (int i = 0; i < lines.Length; i++)
             {
-                string v = str[i];
+                string v = lines[i];
                 // The first three menu lines are the header and are coloured.
                 if (i < 3) Console.ForegroundColor = ConsoleColor.DarkYellow;
                 else Console.ResetColor();
@@ -301,7 +301,7 @@ namespace dornenex
 
             // The menu text is assumed to hold 8 lines that are not options, so the highest valid
             // choice is the line count minus 8. For example, 12 lines allow choices 0 to 4.
-            return str.Length - 8;
+            return lines.Length - 8;
         }
 
         static string readStringFromURL(string url)
