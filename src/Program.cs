@@ -173,11 +173,10 @@ namespace dornenex
                     } else
                     {
                         Console.ForegroundColor = ConsoleColor.DarkBlue;
-                        int length = fields[1].Length;
                         string border = "";
                         // The top border gets one extra dash per character beyond 10 so its width
                         // follows the message. A 15-character message adds 5 dashes.
-                        for (int i = 10; i < length; i++) border += "─";
+                        for (int i = 10; i < fields[1].Length; i++) border += "─";
                         Console.WriteLine("┌─[Messages]" + border + "─┐");
                         Console.Write("│ ");
                         Console.ForegroundColor = ConsoleColor.Blue;
@@ -238,10 +237,9 @@ namespace dornenex
                         Console.ForegroundColor = ConsoleColor.DarkGray;
                         Console.WriteLine("[-] Loading to download: File " + new_path);
                         Thread.Sleep(50);
-                        string ut = host + dir + "/" + url_string;
                         try
                         {
-                            client.DownloadFile(ut, new_path);
+                            client.DownloadFile(host + dir + "/" + url_string, new_path);
                         } catch
                         {
                             // A failed download ends the program like any other network error.
@@ -254,8 +252,7 @@ namespace dornenex
                         // match Java syntax.
                         if (new_path.IndexOf(".java") != -1)
                         {
-                            string tmp = File.ReadAllText(new_path).Replace("dornenex.com", pck.Replace("/", "."));
-                            File.WriteAllText(new_path, tmp);
+                            File.WriteAllText(new_path, File.ReadAllText(new_path).Replace("dornenex.com", pck.Replace("/", ".")));
                         }
 
                         Console.ForegroundColor = ConsoleColor.Green;
@@ -265,8 +262,7 @@ namespace dornenex
                     else
                     {                        
                         Console.ForegroundColor = ConsoleColor.Green;
-                        string to_string = (new_path.IndexOf(".java") != -1 ? data.Replace("dornenex.com", pck.Replace("/", ".")): data);
-                        File.WriteAllText(new_path, to_string);
+                        File.WriteAllText(new_path, new_path.IndexOf(".java") != -1 ? data.Replace("dornenex.com", pck.Replace("/", ".")): data);
                         Console.WriteLine("[√] Success: File `" + new_path + "` download successful!");
                         Console.ResetColor();
                     }
@@ -291,11 +287,10 @@ namespace dornenex
             string[] lines = readStringFromURL(host).Split('\n');
             for (int i = 0; i < lines.Length; i++)
             {
-                string v = lines[i];
                 // The first three menu lines are the header and are coloured.
                 if (i < 3) Console.ForegroundColor = ConsoleColor.DarkYellow;
                 else Console.ResetColor();
-                Console.WriteLine(v);
+                Console.WriteLine(lines[i]);
                 Thread.Sleep(30);
             }
 
